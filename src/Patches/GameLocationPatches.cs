@@ -112,7 +112,7 @@ namespace DynamicShader.Patches
             if (location.objects.Length == 0)
                 return;
             
-            var bounds = new ViewportBounds();
+            var bounds = new ViewportBounds(3);
             Vector2 tilePosition = default;
             
             for (int y = bounds.ExtendedMinY; y < bounds.ExtendedMaxY; y++)
