@@ -92,7 +92,7 @@ namespace DynamicShader.Rendering
             {
                 // 成熟树木阴影
                 if (tree.stump.Value && !tree.falling.Value)
-                    return result;
+                    return default;
 
                 result.SourceRectangle = StardewValley.TerrainFeatures.Tree.treeTopSourceRect;
                 // Mossy trees use the canopy frame starting at X 96.
