@@ -317,7 +317,7 @@ namespace DynamicShader.Rendering
         /// <summary>
         /// 设置阴影剪切参数。
         /// </summary>
-        /// <param name="shearX">X轴剪切量（弧度）。</param>
+        /// <param name="shearX">X轴剪切角（度）。</param>
         /// <param name="lengthScale">阴影长度缩放。</param>
         public void SetShadowShear(float shearX, float lengthScale = 1.0f)
         {
