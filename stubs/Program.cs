@@ -85,11 +85,11 @@ namespace StardewModdingAPI
         public event EventHandler<RenderingEventArgs> Rendering;
         public event EventHandler<RenderedWorldEventArgs> RenderedWorld;
 
-        internal void RaiseGameLaunched() => this.GameLaunched?.Invoke(this, new GameLaunchedEventArgs());
-        internal void RaiseDayStarted() => this.DayStarted?.Invoke(this, new DayStartedEventArgs());
-        internal void RaiseWindowResized() => this.WindowResized?.Invoke(this, new WindowResizedEventArgs());
-        internal void RaiseRendering() => this.Rendering?.Invoke(this, new RenderingEventArgs());
-        internal void RaiseRenderedWorld() => this.RenderedWorld?.Invoke(this, new RenderedWorldEventArgs());
+        public void RaiseGameLaunched() => this.GameLaunched?.Invoke(this, new GameLaunchedEventArgs());
+        public void RaiseDayStarted() => this.DayStarted?.Invoke(this, new DayStartedEventArgs());
+        public void RaiseWindowResized() => this.WindowResized?.Invoke(this, new WindowResizedEventArgs());
+        public void RaiseRendering() => this.Rendering?.Invoke(this, new RenderingEventArgs());
+        public void RaiseRenderedWorld() => this.RenderedWorld?.Invoke(this, new RenderedWorldEventArgs());
     }
 
     /// <summary>A scene file: the window, camera, time, weather and what stands in the location (README).</summary>
