@@ -1,8 +1,12 @@
+using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using DynamicShader.Rendering;
 using HarmonyLib;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using StardewValley;
 using Xunit;
 using static DynamicShader.Tests.Host;
@@ -158,6 +162,37 @@ namespace DynamicShader.Tests
                 {
                     ShadowRenderer.Instance.UseGpuRendering = true;
                 }
+            });
+        }
+
+        [Fact]
+        public void Start_WithoutTheShaderFileTheHostRunsTheModInSoftware()
+        {
+            string folder = Directory.CreateTempSubdirectory().FullName, mod = Path.Combine(folder, "mod");
+            Directory.CreateDirectory(mod);
+            foreach (string file in new[] { "manifest.json", "DynamicShader.dll", "0Harmony.dll" })
+                File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(mod, file));
+            string scene = Path.Combine(folder, "test.scene"), shot = Path.Combine(folder, "shot.png");
+            File.WriteAllLines(scene, new[] { "size 640 480", "object 4 3 (BC)1", "tree 1", "frames 2", "screenshot " + shot });
+            var start = new ProcessStartInfo("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "StardewModdingAPI.dll"), mod, scene })
+            {
+                RedirectStandardOutput = true
+            };
+            using Process host = Process.Start(start);
+            string output = host.StandardOutput.ReadToEnd();
+            host.WaitForExit();
+
+            Assert.Equal(0, host.ExitCode);
+            Assert.Contains("Using software rendering.", output);
+            Assert.Contains("GPU acceleration: False", output);
+            Assert.Contains("scene line 3: can't read \"tree 1\", skipped", output);
+            Run(() =>
+            {
+                using Texture2D screenshot = Texture2D.FromFile(Host.Game.GraphicsDevice, shot);
+                var pixels = new Color[640 * 480];
+                screenshot.GetData(pixels);
+                Assert.True(Brightness(pixels[264 * 640 + 288]) < Brightness(Grass));
+                Assert.Equal(Grass, pixels[400 * 640 + 100]);
             });
         }
 
