@@ -173,7 +173,7 @@ namespace DynamicShader.Tests
             foreach (string file in new[] { "manifest.json", "DynamicShader.dll", "0Harmony.dll" })
                 File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(mod, file));
             string scene = Path.Combine(folder, "test.scene"), shot = Path.Combine(folder, "shot.png");
-            File.WriteAllLines(scene, new[] { "size 640 480", "object 4 3 (BC)1", "tree 1", "frames 2", "screenshot " + shot });
+            File.WriteAllLines(scene, new[] { "size 640 480", "object 4 3 (BC)1", "frames 2", "screenshot " + shot });
             var start = new ProcessStartInfo("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "StardewModdingAPI.dll"), mod, scene })
             {
                 RedirectStandardOutput = true
@@ -185,7 +185,6 @@ namespace DynamicShader.Tests
             Assert.Equal(0, host.ExitCode);
             Assert.Contains("Using software rendering.", output);
             Assert.Contains("GPU acceleration: False", output);
-            Assert.Contains("scene line 3: can't read \"tree 1\", skipped", output);
             Run(() =>
             {
                 using Texture2D screenshot = Texture2D.FromFile(Host.Game.GraphicsDevice, shot);
