@@ -330,6 +330,7 @@ namespace DynamicShader.Rendering
 
             // Saved so the game's render targets can be restored on both success and failure.
             RenderTargetBinding[] previousRenderTargets = device.GetRenderTargets();
+            bool batchBegun = false;
             
             try
             {
@@ -364,6 +365,7 @@ namespace DynamicShader.Rendering
                     null,
                     shaderManager.ShadowEffect
                 );
+                batchBegun = true;
 
                 // Shifts every shadow 256 pixels right and down inside the target so shadows just
                 // off screen to the left or top still land in it; DrawPreRenderedShadows undoes
@@ -402,6 +404,7 @@ namespace DynamicShader.Rendering
                     );
                 }
 
+                batchBegun = false;
                 shadowSpriteBatch.End();
 
                 if (this.EnableBlur && this.BlurAmount > 0)
@@ -418,6 +421,10 @@ namespace DynamicShader.Rendering
             catch (Exception ex)
             {
                 ModEntry.LogError($"GPU shadow rendering failed: {ex.Message}");
+                // A batch left open would make every later Begin throw, stopping GPU shadows for
+                // good.
+                if (batchBegun)
+                    shadowSpriteBatch.End();
                 RestoreRenderTargets(device, previousRenderTargets);
                 this._shadowsRenderedThisFrame = false;
             }
