@@ -552,7 +552,7 @@ namespace DynamicShader.Rendering
                 // strips and a final 16-pixel one.
                 int currentSegmentHeight = (i == segmentCount - 1) 
                     ? sourceRect.Height - i * segmentHeight 
-                    : segmentHeight;
+                    : Math.Min(segmentHeight, sourceRect.Height - i * segmentHeight);
                 
                 if (currentSegmentHeight <= 0) continue;
                 
@@ -575,7 +575,7 @@ namespace DynamicShader.Rendering
                 
                 // Strips are stacked in reverse because the sprite is flipped vertically, so the
                 // top source strip appears at the bottom of the shadow.
-                float segmentOffsetY = (segmentCount - 1 - i) * segmentHeight * request.Scale;
+                float segmentOffsetY = (sourceRect.Height - i * segmentHeight - currentSegmentHeight) * request.Scale;
                 Vector2 segmentPosition = new Vector2(
                     screenPosition.X,
                     screenPosition.Y + segmentOffsetY
