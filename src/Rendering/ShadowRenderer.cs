@@ -27,7 +27,7 @@ namespace DynamicShader.Rendering
     /// </summary>
     public class ShadowRenderer
     {
-        private static ShadowRenderer? _instance;
+        private static ShadowRenderer _instance;
         
         /// <summary>
         /// Created on first use without locking, so it assumes access from the game's single draw
