@@ -337,10 +337,10 @@ namespace DynamicShader.Rendering
                 device.SetRenderTarget(shaderManager.ShadowRenderTarget);
                 device.Clear(Color.Transparent);
 
-                // These offsets go only to the shader transform; the sprites themselves are
-                // shifted by the separate 256-pixel margin.
-                int textureOffset = Game1.viewport.Width + 512;
-                int textureOffsetY = Game1.viewport.Height + 512;
+                // The shader transform spans the whole target, the viewport plus the margin on
+                // both sides; the sprites themselves are shifted by the margin below.
+                int targetWidth = Game1.viewport.Width + ShaderManager.RenderTargetMargin * 2;
+                int targetHeight = Game1.viewport.Height + ShaderManager.RenderTargetMargin * 2;
 
                 shaderManager.SetShadowColor(this.ShadowColor);
                 shaderManager.SetShadowParameters(
@@ -348,7 +348,7 @@ namespace DynamicShader.Rendering
                     this.EnableGradient ? this.GradientEnd : 1.0f,
                     this.BlurAmount
                 );
-                shaderManager.SetMatrixTransform(textureOffset, textureOffsetY);
+                shaderManager.SetMatrixTransform(targetWidth, targetHeight);
                 shaderManager.SetViewportSize(Game1.viewport.Width, Game1.viewport.Height);
                 
                 float shear = this.CalculateShadowShear();
@@ -367,29 +367,26 @@ namespace DynamicShader.Rendering
                 );
                 batchBegun = true;
 
-                // Shifts every shadow 256 pixels right and down inside the target so shadows just
-                // off screen to the left or top still land in it; DrawPreRenderedShadows undoes
-                // this with the same 256.
-                int textureMargin = 256;
-                
+                // Shifts every shadow by the margin right and down inside the target so shadows
+                // just off screen to the left or top still land in it; DrawPreRenderedShadows
+                // undoes this with the same margin.
                 foreach (var shadow in _lastFrameQueue)
                 {
                     Vector2 screenPosition = Game1.GlobalToLocal(Game1.viewport, shadow.WorldPosition);
-                    screenPosition.X += textureMargin;
-                    screenPosition.Y += textureMargin;
+                    screenPosition.X += ShaderManager.RenderTargetMargin;
+                    screenPosition.Y += ShaderManager.RenderTargetMargin;
 
                     // The vertex color carries per-sprite data for the shader instead of a tint:
                     // source top and bottom as texture V coordinates and height scaled to 0..1.
-                    Color effectData;
                     float textureHeight = shadow.Texture.Height;
                     float uvTop = shadow.SourceRectangle.Y / textureHeight;
                     float uvBottom = (shadow.SourceRectangle.Y + shadow.SourceRectangle.Height) / textureHeight;
-                    float normalizedHeight = (shadow.SourceRectangle.Height * shadow.Scale);
+                    float scaledHeight = shadow.SourceRectangle.Height * shadow.Scale;
                     // A 96-pixel-high sprite at scale 4 is 384 pixels, giving 384 / 512 = 0.75;
                     // anything 512 or taller clamps to 1.
-                    float normalizedH = Math.Min(normalizedHeight / 512f, 1.0f);
+                    float normalizedHeight = Math.Min(scaledHeight / 512f, 1.0f);
                     
-                    effectData = new Color(uvTop, uvBottom, normalizedH, 1);
+                    Color effectData = new Color(uvTop, uvBottom, normalizedHeight, 1);
 
                     shadowSpriteBatch.Draw(
                         shadow.Texture,
@@ -446,8 +443,8 @@ namespace DynamicShader.Rendering
         }
 
         /// <summary>
-        /// Composites the pre-rendered shadow texture over the scene in one draw, offset by -256 to
-        /// cancel the margin used when it was rendered.
+        /// Composites the pre-rendered shadow texture over the scene in one draw, offset by minus the
+        /// margin to cancel the shift used when it was rendered.
         /// </summary>
         public void DrawPreRenderedShadows(SpriteBatch spriteBatch)
         {
@@ -461,11 +458,10 @@ namespace DynamicShader.Rendering
             // One step further back than the lowest queued depth, so the shadows sit under every
             // object that cast them.
             float drawLayerDepth = Math.Max(0f, _lastFrameMinDepth - 0.001f);
-            int textureOffset = 256;
 
             spriteBatch.Draw(
                 shaderManager.ShadowRenderTarget,
-                new Vector2(-textureOffset, -textureOffset),
+                new Vector2(-ShaderManager.RenderTargetMargin, -ShaderManager.RenderTargetMargin),
                 null,
                 Color.White,
                 0f,
