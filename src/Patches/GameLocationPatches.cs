@@ -85,16 +85,15 @@ namespace DynamicShader.Patches
             public readonly int ExtendedMinY;
             public readonly int ExtendedMaxY;
             
-            public ViewportBounds(int extraMaxY = 3, int extraMaxX = 1, int extensionMultiplier = 1)
+            public ViewportBounds(int extraMaxY = 3, int extraMaxX = 1, int extraExtensionTiles = 1)
             {
                 OriginalMinY = Game1.viewport.Y / 64 - 1;
                 OriginalMaxY = (Game1.viewport.Y + Game1.viewport.Height) / 64 + extraMaxY;
                 OriginalMinX = Game1.viewport.X / 64 - 1;
                 OriginalMaxX = (Game1.viewport.X + Game1.viewport.Width) / 64 + extraMaxX;
                 
-                // The default multiplier 1 extends every side by 3 tiles; trees pass 2 for 4
-                // tiles.
-                int extensionTiles = 2 + extensionMultiplier;
+                // The default 1 extends every side by 3 tiles; trees pass 2 for 4 tiles.
+                int extensionTiles = 2 + extraExtensionTiles;
                 ExtendedMinY = OriginalMinY - extensionTiles;
                 ExtendedMaxY = OriginalMaxY + extensionTiles;
                 ExtendedMinX = OriginalMinX - extensionTiles;
@@ -147,7 +146,7 @@ namespace DynamicShader.Patches
         private static void CollectOffScreenTreeShadows(GameLocation location, SpriteBatch spriteBatch)
         {
             // Trees are tall, so the ring reaches further below and to the right of the view.
-            var bounds = new ViewportBounds(extraMaxY: 7, extraMaxX: 3, extensionMultiplier: 2);
+            var bounds = new ViewportBounds(extraMaxY: 7, extraMaxX: 3, extraExtensionTiles: 2);
             Vector2 tilePosition = default;
             
             for (int y = bounds.ExtendedMinY; y < bounds.ExtendedMaxY; y++)
@@ -189,16 +188,16 @@ namespace DynamicShader.Patches
             Rectangle screenTiles = new Rectangle(
                 Game1.viewport.X / 64 - extraBufferTiles,
                 Game1.viewport.Y / 64 - extraBufferTiles,
-                (int)Math.Ceiling((float)(Game1.viewport.Width / 64f)) + 2 * extraBufferTiles,
-                (int)Math.Ceiling((float)(Game1.viewport.Height / 64f)) + 3 + 2 * extraBufferTiles
+                (int)Math.Ceiling(Game1.viewport.Width / 64f) + 2 * extraBufferTiles,
+                (int)Math.Ceiling(Game1.viewport.Height / 64f) + 3 + 2 * extraBufferTiles
             );
             
-            int horizontalMargin = 5;
+            int marginTiles = 5;
             Rectangle expandedScreenTiles = new Rectangle(
-                screenTiles.X - horizontalMargin,
-                screenTiles.Y - horizontalMargin,
-                screenTiles.Width + horizontalMargin * 2,
-                screenTiles.Height + horizontalMargin * 2
+                screenTiles.X - marginTiles,
+                screenTiles.Y - marginTiles,
+                screenTiles.Width + marginTiles * 2,
+                screenTiles.Height + marginTiles * 2
             );
             
             foreach (Building building in location.buildings)
@@ -211,9 +210,9 @@ namespace DynamicShader.Patches
                 buildingTileArea.Width = building.tilesWide.Value + additionalRadius * 2;
                 int bottomTileY = building.tileY.Value + building.tilesHigh.Value + additionalRadius;
                 // The top row comes from the sprite height in tiles, e.g. a 144-pixel source at
-                // zoom 4 is 576 / 64 = 9 tiles above the bottom; the nested assignment sets Y
-                // before Height is computed.
-                buildingTileArea.Height = bottomTileY - (buildingTileArea.Y = bottomTileY - (int)Math.Ceiling((float)(sourceRectangle.Height * 4f / 64f)) - additionalRadius);
+                // zoom 4 is 576 / 64 = 9 tiles above the bottom.
+                buildingTileArea.Y = bottomTileY - (int)Math.Ceiling(sourceRectangle.Height * ShadowHelper.SpriteScale / ShadowHelper.TileSize) - additionalRadius;
+                buildingTileArea.Height = bottomTileY - buildingTileArea.Y;
                 
                 // Only buildings in the surrounding margin get a shadow here; buildings on screen
                 // already got one from the building draw patch.
