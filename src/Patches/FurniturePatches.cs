@@ -33,11 +33,11 @@ namespace DynamicShader.Patches
                 // the tile arguments and tile size are used.
                 if (Furniture.isDrawingLocationFurniture)
                 {
-                    Microsoft.Xna.Framework.Rectangle bounds = __instance.boundingBox.Value;
+                    Rectangle bounds = __instance.boundingBox.Value;
                     worldPosition = new Vector2(bounds.Center.X, bounds.Center.Y);
                     // Layer depth follows the bottom edge divided by 10000, pulled slightly back
                     // so the shadow sorts behind the furniture.
-                    layerDepth = (float)bounds.Bottom / 10000f - 0.001f;
+                    layerDepth = bounds.Bottom / 10000f - ShadowHelper.ShadowDepthOffset;
                 }
                 else
                 {
@@ -46,7 +46,7 @@ namespace DynamicShader.Patches
                     // Centre of the footprint pushed half a tile down, e.g. a 2x1 piece at tile
                     // (3, 5) gives (256, 384).
                     worldPosition = new Vector2(x * 64 + tilesWide * 64 / 2f, y * 64 + tilesHigh * 64 / 2f + 32f);
-                    layerDepth = (float)(y + tilesHigh) * 64f / 10000f - 0.001f;
+                    layerDepth = (y + tilesHigh) * 64f / 10000f - ShadowHelper.ShadowDepthOffset;
                 }
                 
                 ShadowRenderer.Instance.AddShadow(
